@@ -1,0 +1,28 @@
+namespace witnav_setup
+{
+    /// <summary>
+    /// Holds the four database connection settings; each defaults to an empty string, never null.
+    /// </summary>
+    class SQLConfig
+    {
+        public string server { get; set; } = "";
+        public string database { get; set; } = "";
+        public string user { get; set; } = "";
+        public string password { get; set; } = "";
+
+        public SQLConfig()
+        {
+
+        }
+        /// <summary>
+        /// All four members must be present and non-null, or the ToString call fails at run time.
+        /// </summary>
+        public SQLConfig(dynamic stuff)
+        {
+            this.server = (stuff.server).ToString();
+            this.database = (stuff.database).ToString();
+            this.user = (stuff.user).ToString();
+            this.password = (stuff.password).ToString();
+        }
+    }
+}
