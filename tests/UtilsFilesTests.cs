@@ -1,0 +1,84 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using witnav_setup;
+using Xunit;
+
+namespace tests
+{
+    /// <summary>
+    /// The jobs through UtilsFiles, run from the build output, which holds the tool's folder. They
+    /// need MariaDB with the database witnav_test and the user witnav (password witnav) on localhost.
+    /// </summary>
+    public class UtilsFilesTests
+    {
+        public UtilsFilesTests()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            UtilsFiles.createConfigDir();
+            UtilsFiles.createInfoFile();
+        }
+
+        private static int freePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool waitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        private static bool loggedNoStart()
+        {
+            return File.Exists("log-witnav.txt") && File.ReadAllText("log-witnav.txt").Contains("could not start");
+        }
+
+        private static string saveSettings(string password)
+        {
+            SQLConfig config = new SQLConfig { server = "localhost", database = "witnav_test", user = "witnav", password = password };
+            Assert.True(UtilsFiles.writeInfoFile(JsonConvert.SerializeObject(config)));
+            return UtilsFiles.testConnectionSQL();
+        }
+
+        [Fact]
+        public void windowPreparesTheFilesAndShowsEmptyFieldsOnAFirstRun()
+        {
+            File.Delete("server/config/info.config");
+            File.Delete("log-witnav.txt");
+            using (formSetup form = new formSetup())
+            {
+                form.Show();
+                Assert.True(File.Exists("server/config/info.config"));
+                Assert.True(File.Exists("log-witnav.txt"));
+                Assert.Equal("", form.Controls["txtServer"].Text);
+                Assert.Equal(UtilsFiles.getPort().Trim(), form.Controls["txtPort"].Text);
+            }
+        }
+
+        [Fact]
+        public void logKeepsEachAppendedLine()
+        {
+            UtilsFiles.appendLogInfo("first line");
+            UtilsFiles.appendLogInfo("second line");
+            Assert.Contains("first line" + Environment.NewLine + "second line", File.ReadAllText("log-witnav.txt"));
+        }
+
+        [Fact]
+        public void newCodeHasAtMostNineDigitsAndZeroForNoLength()
+        {
+            Assert.InRange(UtilsFiles.GenerateNewCode(12), 0, 999999999);
+            Assert.Equal(0, UtilsFiles.GenerateNewCode(0));
+        }
+    }
+}
