@@ -67,6 +67,45 @@ namespace tests
         }
 
         [Fact]
+        public void settingsAreSavedAndReadBack()
+        {
+            File.WriteAllText("server/config/info.config", "");
+            Assert.False(UtilsFiles.readInfoFile());
+            saveSettings("pä\"ss word");
+            Assert.True(UtilsFiles.readInfoFile());
+            SQLConfig config = new SQLConfig(UtilsFiles.showInfoFile());
+            Assert.Equal("witnav_test", config.database);
+            Assert.Equal("pä\"ss word", config.password);
+        }
+
+        [Fact]
+        public void testConnectionSucceedsOnlyWithTheRightPassword()
+        {
+            Assert.NotEqual("false", saveSettings("witnav"));
+            Assert.Equal("false", saveSettings("wrong"));
+        }
+
+        [Fact]
+        public void changedPortIsShownAndOnlyPortsAreTaken()
+        {
+            Assert.Equal("OK", UtilsFiles.changePort("4321"));
+            Assert.Equal("4321", UtilsFiles.getPort().Trim());
+            Assert.Equal("ERROR", UtilsFiles.changePort("43a"));
+            Assert.Equal("ERROR", UtilsFiles.changePort("65536"));
+            Assert.Equal("4321", UtilsFiles.getPort().Trim());
+        }
+
+        [Fact]
+        public void changedPasswordIsSavedAsSha256AndEmptyIsRefused()
+        {
+            Assert.Equal("OK", UtilsFiles.changePassword("sécret").Trim());
+            byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("sécret"));
+            string hex = BitConverter.ToString(hash).Replace("-", "").ToLower();
+            Assert.Contains("\"password\": \"" + hex + "\"", File.ReadAllText("server/config/config.json"));
+            Assert.Equal("ERROR", UtilsFiles.changePassword("").Trim());
+        }
+
+        [Fact]
         public void logKeepsEachAppendedLine()
         {
             UtilsFiles.appendLogInfo("first line");
