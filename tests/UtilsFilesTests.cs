@@ -106,6 +106,28 @@ namespace tests
         }
 
         [Fact]
+        public void serviceIsCreatedStartedAndStopped()
+        {
+            UtilsFiles.changePort(freePort().ToString());
+            Assert.True(UtilsFiles.saveIdService(UtilsFiles.GenerateNewCode(6)));
+            Assert.False(UtilsFiles.activeService());
+            Assert.Equal("OK", UtilsFiles.createService().Trim());
+            Assert.True(UtilsFiles.activeService());
+            Assert.Equal("ERROR", UtilsFiles.createService().Trim());
+            try
+            {
+                Assert.Equal("OK", UtilsFiles.startService().Trim());
+                Assert.True(UtilsFiles.startedService());
+            }
+            finally
+            {
+                Assert.Equal("OK", UtilsFiles.stopService().Trim());
+            }
+            Assert.True(waitFor(() => !UtilsFiles.startedService()));
+            Assert.Equal("ERROR", UtilsFiles.stopService().Trim());
+        }
+
+        [Fact]
         public void logKeepsEachAppendedLine()
         {
             UtilsFiles.appendLogInfo("first line");
