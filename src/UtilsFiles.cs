@@ -21,8 +21,8 @@ namespace witnav_setup
         private static string jsFile = "witnav-setup-exe.js";
         private static string jsPath = Path.Combine(configPath, jsFile);
         /// <summary>
-        /// Set to false before the tool kills its own server, so that kill is not reported as a
-        /// failed start.
+        /// Set to false once the tool has found its own server and is about to kill it, so that
+        /// kill is not reported as a failed start; cannotStart sets it back after that exit.
         /// </summary>
         private static bool letMsgBox = true;
         private static string logFile = "log-witnav.txt";
@@ -356,6 +356,7 @@ namespace witnav_setup
             // The id is persisted so a later run of the tool can find and stop this server.
             saveIdProcess(idProcess);
             process.Exited += new EventHandler(cannotStart);
+            process.EnableRaisingEvents = true;
         }
 
         public static void myProcess_Exited(object sender, System.EventArgs e)
@@ -363,12 +364,12 @@ namespace witnav_setup
             try
             {
                 int id = getIdProcess();
-                // Zero means no id was saved. GetProcessById throws if the process is gone, and
-                // that exception is caught below.
+                // Zero means no id was saved. GetProcessById throws if the process is gone (Mono
+                // may still find one that has exited), and that exception is caught below.
                 if (id > 0)
                 {
-                    letMsgBox = false;
                     Process Proc = Process.GetProcessById(id);
+                    if (!Proc.HasExited) letMsgBox = false;
                     Proc.Kill();
                     Console.WriteLine("\nProcess stopped!");
                 }
@@ -385,9 +386,10 @@ namespace witnav_setup
             {
                 formSetup.onProcessNoStart();
             }
+            letMsgBox = true;
         }
         /// <summary>
-        /// Only checks that some process with the saved id exists.
+        /// Only checks that some process with the saved id exists and has not exited.
         /// </summary>
         public static bool isRunningServer()
         {
@@ -397,7 +399,7 @@ namespace witnav_setup
                 if (id > 0)
                 {
                     Process Proc = Process.GetProcessById(id);
-                    return true;
+                    return !Proc.HasExited;
                 }
             }
             catch (Exception ex)

@@ -128,6 +128,56 @@ namespace tests
         }
 
         [Fact]
+        public void serverRunsAnswersAndStopsQuietly()
+        {
+            int port = freePort();
+            UtilsFiles.changePort(port.ToString());
+            File.Delete("log-witnav.txt");
+            try
+            {
+                // The second run restarts it, and the stopped one is not reported.
+                for (int run = 0; run < 2; run++)
+                {
+                    UtilsFiles.runNodeServer();
+                    Assert.True(UtilsFiles.isRunningServer());
+                    string answer = null;
+                    waitFor(() => { try { answer = new WebClient().DownloadString("http://localhost:" + port + "/"); } catch (WebException) { } return answer != null; });
+                    Assert.Contains("gateway", answer);
+                }
+            }
+            finally
+            {
+                UtilsFiles.myProcess_Exited(null, null);
+            }
+            Assert.True(waitFor(() => !UtilsFiles.isRunningServer()));
+            Thread.Sleep(500);
+            Assert.False(loggedNoStart());
+        }
+
+        [Fact]
+        public void serverThatCannotListenIsReported()
+        {
+            TcpListener other = new TcpListener(IPAddress.Any, 0);
+            other.Start();
+            try
+            {
+                UtilsFiles.changePort(((IPEndPoint)other.LocalEndpoint).Port.ToString());
+                // The second failure comes after the first has saved an id, and is reported too.
+                for (int run = 0; run < 2; run++)
+                {
+                    File.Delete("log-witnav.txt");
+                    UtilsFiles.runNodeServer();
+                    Assert.True(waitFor(loggedNoStart));
+                    Assert.True(waitFor(() => !UtilsFiles.isRunningServer()));
+                }
+            }
+            finally
+            {
+                other.Stop();
+            }
+        }
+
+        [Fact]
         public void logKeepsEachAppendedLine()
         {
             UtilsFiles.appendLogInfo("first line");
