@@ -82,8 +82,9 @@ namespace witnav_setup
         /// </summary>
         private void report(string action, string result)
         {
-            UtilsFiles.appendLogInfo(DateTime.Now + " " + action + ": " + result.Trim());
-            MessageBox.Show(result.Trim(), action);
+            result = result.Trim();
+            UtilsFiles.appendLogInfo(DateTime.Now + " " + action + ": " + result);
+            MessageBox.Show(result, action);
             showStates();
         }
 

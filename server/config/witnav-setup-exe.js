@@ -12,8 +12,12 @@ function fromBase64(text) {
   return Buffer.from(text || '', 'base64').toString('utf8');
 }
 
+function readJson(file) {
+  return JSON.parse(fs.readFileSync(file, 'utf8'));
+}
+
 function changeConfig(name, value) {
-  const config = JSON.parse(fs.readFileSync(configPath, 'utf8'));
+  const config = readJson(configPath);
   config[name] = value;
   fs.writeFileSync(configPath, JSON.stringify(config, null, 2));
   return 'OK';
@@ -43,14 +47,14 @@ const commands = {
     return 'OK';
   },
   async sqlConnection() {
-    const info = JSON.parse(fs.readFileSync(infoPath, 'utf8'));
+    const info = readJson(infoPath);
     const mysql = require('mysql2/promise');
     const connection = await mysql.createConnection({ host: info.server, database: info.database, user: info.user, password: info.password });
     await connection.end();
     return 'OK';
   },
   getPort() {
-    return String(JSON.parse(fs.readFileSync(configPath, 'utf8')).port);
+    return String(readJson(configPath).port);
   },
   changePort() {
     const port = Number(argument);

@@ -18,6 +18,10 @@ class Service extends EventEmitter {
     this.file = path.join(folder, name + '.json');
   }
 
+  read() {
+    return JSON.parse(fs.readFileSync(this.file, 'utf8'));
+  }
+
   save(pid) {
     fs.writeFileSync(this.file, JSON.stringify({ name: this.name, script: this.script, pid }));
   }
@@ -41,7 +45,7 @@ class Service extends EventEmitter {
 
   start() {
     this.run(() => {
-      const { script } = JSON.parse(fs.readFileSync(this.file, 'utf8'));
+      const { script } = this.read();
       const child = spawn(process.execPath, [script], { detached: true, stdio: 'ignore' });
       child.unref();
       this.save(child.pid);
@@ -51,7 +55,7 @@ class Service extends EventEmitter {
 
   stop() {
     this.run(() => {
-      const { pid } = JSON.parse(fs.readFileSync(this.file, 'utf8'));
+      const { pid } = this.read();
       if (!pid) throw new Error(this.name + ' is not started');
       process.kill(pid);
       this.save(0);
