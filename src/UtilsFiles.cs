@@ -78,7 +78,7 @@ namespace witnav_setup
 
         /// <summary>
         /// The node script prints the settings as Base64. The decoded text is kept in contentFile
-        /// for showInfoFile.
+        /// for showInfoFile; a reply that is not Base64 returns false.
         /// </summary>
         public static bool readInfoFile()
         {
@@ -92,8 +92,9 @@ namespace witnav_setup
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                return false;
             }
-            if (contentFile == "ERROR") return false;
+            if (contentFile.Trim() == "ERROR") return false;
             return true;
         }
 

@@ -100,7 +100,8 @@ namespace witnav_setup
         private void btnTest_Click(object sender, EventArgs e)
         {
             saveFields();
-            report("Test connection", UtilsFiles.testConnectionSQL() == "false" ? "Connection failed" : "Connection OK");
+            string answer = UtilsFiles.testConnectionSQL();
+            report("Test connection", answer == "false" ? "Connection failed" : answer);
         }
         private void btnPort_Click(object sender, EventArgs e)
         {

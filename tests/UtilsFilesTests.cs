@@ -76,6 +76,16 @@ namespace tests
             SQLConfig config = new SQLConfig(UtilsFiles.showInfoFile());
             Assert.Equal("witnav_test", config.database);
             Assert.Equal("pä\"ss word", config.password);
+            // Node's error for a missing script is not Base64, so there are no settings to show.
+            File.Move("server/config/witnav-setup-exe.js", "witnav-setup-exe.js.moved");
+            try
+            {
+                Assert.False(UtilsFiles.readInfoFile());
+            }
+            finally
+            {
+                File.Move("witnav-setup-exe.js.moved", "server/config/witnav-setup-exe.js");
+            }
         }
 
         [Fact]
