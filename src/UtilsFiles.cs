@@ -366,10 +366,12 @@ namespace witnav_setup
             {
                 int id = getIdProcess();
                 // Zero means no id was saved. GetProcessById throws if the process is gone (Mono
-                // may still find one that has exited), and that exception is caught below.
+                // may still find one that has exited), and that exception is caught below. An id
+                // that another program has taken over since is left alone.
                 if (id > 0)
                 {
                     Process Proc = Process.GetProcessById(id);
+                    if (Proc.ProcessName != "node") return;
                     if (!Proc.HasExited) letMsgBox = false;
                     Proc.Kill();
                     Console.WriteLine("\nProcess stopped!");
@@ -390,7 +392,7 @@ namespace witnav_setup
             letMsgBox = true;
         }
         /// <summary>
-        /// Only checks that some process with the saved id exists and has not exited.
+        /// Only checks that a node process with the saved id exists and has not exited.
         /// </summary>
         public static bool isRunningServer()
         {
@@ -400,7 +402,7 @@ namespace witnav_setup
                 if (id > 0)
                 {
                     Process Proc = Process.GetProcessById(id);
-                    return !Proc.HasExited;
+                    return !Proc.HasExited && Proc.ProcessName == "node";
                 }
             }
             catch (Exception ex)

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -143,6 +144,15 @@ namespace tests
             int port = freePort();
             UtilsFiles.changePort(port.ToString());
             File.Delete("log-witnav.txt");
+            // A saved id that another program has taken over is neither shown as the server nor killed.
+            using (Process other = Process.Start("sleep", "30"))
+            {
+                witnav_setup.Properties.Settings.Default.idProcess = other.Id;
+                Assert.False(UtilsFiles.isRunningServer());
+                UtilsFiles.myProcess_Exited(null, null);
+                Assert.False(other.WaitForExit(1000));
+                other.Kill();
+            }
             try
             {
                 // The second run restarts it, and the stopped one is not reported.
