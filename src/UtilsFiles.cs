@@ -280,6 +280,7 @@ namespace witnav_setup
         private static string runCmdCommand(string program, string[] args, bool noWindow, bool enterReturn)
         {
             string output = string.Empty;
+            object outputLock = new object();
             Process process = new Process();
 
             process.StartInfo.Arguments = string.Join(" ", args.Select(quoteArgument));
@@ -293,12 +294,12 @@ namespace witnav_setup
             {
                 // The final event when a stream closes has null Data, which adds one more bare
                 // line break. Callers trim for this reason.
-                output = output + eventArgs.Data + (enterReturn? "\r\n": "");
+                lock (outputLock) output = output + eventArgs.Data + (enterReturn? "\r\n": "");
             };
 
             process.OutputDataReceived += (sender2, eventArgs) =>
             {
-                output = output + eventArgs.Data + (enterReturn ? "\r\n" : "");
+                lock (outputLock) output = output + eventArgs.Data + (enterReturn ? "\r\n" : "");
             };
 
             process.EnableRaisingEvents = true;
@@ -310,6 +311,7 @@ namespace witnav_setup
             // No timeout is set, so a script that never exits blocks the caller. This overload
             // also waits for the redirected streams to drain.
             process.WaitForExit();
+            process.Dispose();
 
             return output;
         }
