@@ -17,12 +17,12 @@ namespace witnav_setup
         /// <summary>
         /// All four members must be present and non-null, or the ToString call fails at run time.
         /// </summary>
-        public SQLConfig(dynamic stuff)
+        public SQLConfig(dynamic info)
         {
-            this.server = (stuff.server).ToString();
-            this.database = (stuff.database).ToString();
-            this.user = (stuff.user).ToString();
-            this.password = (stuff.password).ToString();
+            this.server = (info.server).ToString();
+            this.database = (info.database).ToString();
+            this.user = (info.user).ToString();
+            this.password = (info.password).ToString();
         }
     }
 }

@@ -63,8 +63,8 @@ namespace witnav_setup
                 {
                     using (FileStream fs = File.Create(infoPath))
                     {
-                        Byte[] title = new UTF8Encoding(true).GetBytes("");
-                        fs.Write(title, 0, title.Length);
+                        Byte[] content = new UTF8Encoding(true).GetBytes("");
+                        fs.Write(content, 0, content.Length);
                         return true;
                     }
                 }
@@ -205,10 +205,10 @@ namespace witnav_setup
             string ans = runCmdCommand("node", args, true, true);
             return ans.Trim();
         }
-        public static string changePassword(string _str)
+        public static string changePassword(string password)
         {
             // Base64 keeps any password character intact on the command line.
-            string[] args = { jsPath, "changePassword", Base64Encode(_str) };
+            string[] args = { jsPath, "changePassword", Base64Encode(password) };
             string ans = runCmdCommand("node", args, true, true);
             Console.WriteLine(ans);
             return ans;
@@ -429,11 +429,11 @@ namespace witnav_setup
             return System.Text.Encoding.UTF8.GetString(base64EncodedBytes);
         }
 
-        private static bool saveIdProcess(int process)
+        private static bool saveIdProcess(int id)
         {
             try
             {
-                Properties.Settings.Default.idProcess = process;
+                Properties.Settings.Default.idProcess = id;
                 Properties.Settings.Default.Save();
                 return true;
             }
@@ -454,11 +454,11 @@ namespace witnav_setup
                 return 0;
             }
         }
-        public static bool saveIdService(int process)
+        public static bool saveIdService(int id)
         {
             try
             {
-                Properties.Settings.Default.idService = process;
+                Properties.Settings.Default.idService = id;
                 Properties.Settings.Default.Save();
                 return true;
             }
